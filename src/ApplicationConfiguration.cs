@@ -1,0 +1,13 @@
+// ApplicationConfiguration.cs — the standard WinForms startup scaffolding.
+
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        // Must run before any window exists, or WinForms throws.
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        // Forms rescale per monitor DPI.
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+    }
+}

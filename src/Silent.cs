@@ -1,0 +1,172 @@
+using System.Globalization;
+using System.Text.Json;
+
+namespace ObbeDor;
+
+/// Defence in depth for silent invoice signing (bible D19 — the exact text digest building on
+/// the wrapper's binary wire equality). The wrapper guarantees Cytefen's job is exactly the content
+/// the user reviewed; these independent checks catch a wrapper bug that would allow silence:
+/// the signed payload re-hashes to the item we downloaded, and it contains the stated number
+/// and total (catches a job keeping another document's content). Pure.
+public static partial class Silent
+{
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+    private static string Str(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined) ? v.ToString() : "";
+    private static string Nested(JsonElement e, string obj, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(obj, out var o) ? Str(o, name) : "";
+
+    private static string Returns(JsonElement label) =>
+        label.ValueKind == JsonValueKind.Object && label.TryGetProperty("returns", out var r) && r.ValueKind == JsonValueKind.Array
+            ? string.Join(", ", r.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.ToString()))
+            : "";
+
+    private static bool SameAmount(string a, string b) =>
+        decimal.TryParse(a, NumberStyles.Number, Inv, out var x) && decimal.TryParse(b, NumberStyles.Number, Inv, out var y) && x == y;
+
+    /// Numbers differ only in cosmetics: zero-padding, case, whitespace.
+    public static bool SameSerial(string? a, string? b)
+    {
+        // Example: " 00ab12 " becomes "AB12", and "000" becomes "0", so all-zero serials still
+        // compare equal instead of collapsing to empty.
+        static string Norm(string s) => s.Trim().ToUpperInvariant().TrimStart('0') is { Length: > 0 } t ? t : "0";
+        // A blank or null serial on either side never matches, even when both are blank.
+        return !string.IsNullOrWhiteSpace(a) && !string.IsNullOrWhiteSpace(b) && Norm(a) == Norm(b);
+    }
+
+    /// <summary>
+    /// Items and payloads pair by index, so a reordered payload list fails even when every hash is
+    /// present.
+    /// </summary>
+    public static bool Intact(SigningJob job, IReadOnlyList<byte[]> payloads) => payloads.Count == job.Items.Count
+        && job.Items.Select((it, i) => Signing.Sha256Hex(payloads[i]) == it.PayloadSha256).All(x => x);
+
+    /// <summary>
+    /// Joins array elements with ", " in their order. A missing or non-array field gives "", so the
+    /// equality checks below are order-sensitive.
+    /// </summary>
+    private static string List(JsonElement label, string name) =>
+        label.ValueKind == JsonValueKind.Object && label.TryGetProperty(name, out var r) && r.ValueKind == JsonValueKind.Array
+            ? string.Join(", ", r.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.ToString()))
+            : "";
+
+    /// Does the received document contradict what the reviewed note says it corrects?
+    private static string? NoteMismatch(JsonElement label, PayloadView v)
+    {
+        // Belt and braces: the reviewer only reviews notes (their label wouldn't get a kind).
+        var docType = Str(label, "docType");
+        if (docType.Length == 0)
+        {
+            // A label written before Core 116 doesn't say which kind of document the note
+            // corrects. The invoice correcting its own issue carried exactly that wording, so
+            // without this exemption every note signed before the upgrade would lose silence.
+            if (v.DocType == "110" && v.Storno == 0 && Str(label, "kind") == "credit_note") return null;
+            // Any other label without docType blocks, shown with "—" for the missing type.
+            return L.MismatchDocType(v.Number, "—", v.DocType);
+        }
+        if (docType != v.DocType) return L.MismatchDocType(v.Number, docType, v.DocType);
+        var currency = Str(label, "currency");
+        // An empty label currency always blocks, even when the payload currency is also empty.
+        if (currency.Length == 0 || currency != v.Currency)
+            return L.MismatchCurrency(v.Number, currency.Length > 0 ? currency : "—", v.Currency.Length > 0 ? v.Currency : "—");
+        var labelInvoices = List(label, "invoices"); // EUIDs are unique where numbers repeat across datasets
+        var payloadInvoices = string.Join(", ", v.Invoices.Select(r => r.Euid));
+        // Order matters: label [A, B] against payload B, A blocks. Two empty lists compare equal
+        // and pass.
+        if (labelInvoices != payloadInvoices) return L.MismatchInvoices(v.Number, labelInvoices.Length > 0 ? labelInvoices : "—", payloadInvoices.Length > 0 ? payloadInvoices : "—");
+        // A credit note must pair with its own invoice — a wrapper bug aiming a clone pair at
+        // the wrong invoice would get silence just because the totals match.
+        if (v.Storno == 0) return null;
+        var labelOriginal = Str(label, "original"); // EUID, not the serial — serials repeat across companies and years
+        // An empty label original never matches, even against an empty RefEuid.
+        if (labelOriginal.Length == 0 || labelOriginal != v.RefEuid)
+            return L.MismatchOriginal(v.Number, labelOriginal.Length > 0 ? labelOriginal : "—", v.RefEuid.Length > 0 ? v.RefEuid : "—");
+        return null;
+    }
+
+    /// <summary>
+    /// An explicit JSON null counts as absent, the same as a missing key.
+    /// </summary>
+    private static bool Has(JsonElement label, string name) =>
+        label.ValueKind == JsonValueKind.Object && label.TryGetProperty(name, out var v) && v.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
+
+    /// Issue-45 extensions are sign-time checks, not pair checks: they live in the Cytefen label
+    /// (absence = not asserted, so Core 113 label JSON still goes silent). Only Base mode.
+    private static string? Issue45Mismatch(JsonElement label, PayloadView v)
+    {
+        if (!v.IsGoodsNote) // rule 2: a note never asserts special/exempt taxes
+        {
+            // Export (D9==1) is exempt from the special-taxes rule — it strictly excludes (OST) —
+            // so an exempt export without the field signs silently (DIAGRAMS Block 7 rule 2).
+            if (Has(label, "taxes") || (v.SpecialTaxes && !v.IsExport))
+            {
+                var labelTaxes = List(label, "taxes");
+                var payTaxes = string.Join(", ", v.Taxes);
+                // This blocks when the label asserts taxes that differ, or when the payload has
+                // non-export special taxes the label never mentions.
+                if (!Has(label, "taxes") || labelTaxes != payTaxes)
+                    return L.MismatchTaxes(v.Number, labelTaxes.Length > 0 ? labelTaxes : "—", payTaxes.Length > 0 ? payTaxes : "—");
+            }
+        }
+        if (v.DocType is "100" or "160") // rule 3: link the ORG attached as DocRef type=0
+        {
+            // Cytefen prints one KP reference per invoice it can link; the label carries at most one,
+            // a labelled-but-payload-blank field no longer asserts silence, and ANY payload-only KP
+            // means the label cannot speak for the whole document — three-way [1,2]/[1]/[1,3] yes/no.
+            if (Has(label, "indicator") || (v.IsInvoiceDelivery && v.Indicator == "KP"))
+            {
+                // Same two-sided rule as taxes: a labelled indicator must match, and a payload KP
+                // on an invoice delivery needs a label.
+                var labelInd = Str(label, "indicator");
+                if (!Has(label, "indicator") || labelInd != v.Indicator)
+                    return L.MismatchIndicator(v.Number, labelInd.Length > 0 ? labelInd : "—", v.Indicator.Length > 0 ? v.Indicator : "—");
+            }
+            if (Has(label, "deliveryNotes") || (v.IsInvoiceDelivery && v.DeliveryNotes.Count > 0))
+            {
+                // Delivery notes compare by EUID in order, so a label listing fewer notes than the
+                // payload blocks.
+                var labelNotes = List(label, "deliveryNotes");
+                var payNotes = string.Join(", ", v.DeliveryNotes.Select(r => r.Euid));
+                if (!Has(label, "deliveryNotes") || labelNotes != payNotes)
+                    return L.MismatchDeliveryNotes(v.Number, labelNotes.Length > 0 ? labelNotes : "—", payNotes.Length > 0 ? payNotes : "—");
+            }
+        }
+        if (!v.IsNote) // rule 4: 316's source is Id_RelatedHeader (107) — the way a delivery note meets a note
+        {
+            if (Has(label, "original") || (v.IsReturnNote && v.Storno != 0))
+            {
+                var labelOriginal = Str(label, "original");
+                // As in NoteMismatch, an empty label original blocks even when the payload has no
+                // reference.
+                if (labelOriginal.Length == 0 || labelOriginal != v.RefEuid)
+                    return L.MismatchOriginal(v.Number, labelOriginal.Length > 0 ? labelOriginal : "—", v.RefEuid.Length > 0 ? v.RefEuid : "—");
+            }
+        }
+        return null;
+    }
+
+    /// Returns why this job must not sign silently, or null when it may.
+    public static string? Blocker(SigningJob job, IReadOnlyList<byte[]> payloads, string? certSerial, bool alwaysAsk, bool pinRemembered)
+    {
+        // Checks run in order and the first failure is the reported reason, so the cheap flag
+        // checks come before hashing.
+        if (!job.Confirmed) return "not confirmed in Cytefen";
+        if (alwaysAsk) return "always ask";
+        // This check must come before Intact. With no items and no payloads, Intact returns true,
+        // because All over an empty sequence is true.
+        if (job.Items.Count == 0) return "empty";
+        if (!Intact(job, payloads))
+            return "hash mismatch";
+        // Content is only inspected after the payloads are known to hash to the downloaded items.
+        var mismatch = Mismatch(job, payloads);
+        if (mismatch != null)
+            return "content: " + mismatch;
+        // Serials are compared via SameSerial, so padding and case differences pass, while a
+        // missing certificate serial blocks.
+        if (!SameSerial(certSerial, job.CertSerial)) return "not the company's certificate";
+        // Even a fully matching job still needs a remembered PIN to sign without a prompt.
+        if (!pinRemembered) return "no remembered PIN";
+        return null;
+    }
+}
