@@ -134,7 +134,7 @@ public sealed class Api
             // Polling is the only path that exists here, so the caller should stop asking.
             return null;
         if (!res.IsSuccessStatusCode)
-            throw new HttpRequestException(L.ServerReturned((int)res.StatusCode), null, res.StatusCode);
+            throw new HttpRequestException(L.ServerReturned((int)res.StatusCode));
         // An unusable grant throws rather than returning null, because null tells the caller to
         // stop asking.
         return GrantOf(await res.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>(Json, ct))

@@ -7,7 +7,6 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.EnableVisualStyles();
         // Must run before any window exists, or WinForms throws.
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        // Forms rescale per monitor DPI.
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        // Forms rescale per monitor DPI: on net48 App.config carries that (DpiAwareness PerMonitorV2).
     }
 }

@@ -3,13 +3,6 @@ using System.Text.Json;
 
 namespace ObbeDor;
 
-/// One row of the payload's ДДВ breakdown (vatTotals): tax indicator, code, percent,
-/// amount, note, and whether the row shows ДДВ while the body's lines for that
-/// indicator sum to zero.
-public sealed record VatGroup(
-    string Indicator, string Code, string Percent, string Amount, string Note,
-    bool Pinned);
-
 /// The print preview's view of a signing payload — only what a human checklist needs.
 public sealed record PayloadView(
     string Number,
@@ -304,10 +297,10 @@ public sealed record PayloadView(
                     && v.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined) ? v.ToString() : "";
                 if (g.ValueKind != JsonValueKind.Object) continue;
                 var ind = G("vatTaxIndicator").Trim();
-                // Pinned is set only when vatAmount parses to a non-zero value and the body's
+                // BuyerPays is set only when vatAmount parses to a non-zero value and the body's
                 // lines for that indicator sum to exactly zero. For example, a row with "18.00"
-                // whose DDV-A lines all carry 0 is pinned. An indicator absent from the body is
-                // never pinned.
+                // whose DDV-A lines all carry 0 is set. An indicator absent from the body never
+                // is.
                 vatGroups.Add(new(ind, G("vatCode"), G("vatPercent"), G("vatAmount"),
                     G("vatTaxIndicatorNote"),
                     decimal.TryParse(G("vatAmount"), NumberStyles.Number,

@@ -62,3 +62,7 @@ public static class PinRules
     public static string Thumbprint(byte[] der)
         => Convert.ToHexString(SHA1.HashData(der));
 }
+
+/// <summary>What becomes of a read request: the signing window, a silent signature with the
+/// remembered PIN, or a decline.</summary>
+public enum ReadAction { Window, Sign, Decline }

@@ -225,7 +225,7 @@ public static class Pkcs11Signer
                 var buffer = new byte[1024];
                 var length = (uint)buffer.Length;
                 Check(lowLib.C_Sign(sessionHandle, d, (uint)d.Length, buffer, ref length), "C_Sign");
-                signatures.Add(buffer[..(int)length]);
+                signatures.Add(buffer.AsSpan(0, (int)length).ToArray());
             }
             Log.Write($"pin sign ok via pkcs11 (always-authenticate={alwaysAuth}, count={signatures.Count})");
             return signatures;
@@ -269,6 +269,6 @@ public static class Pkcs11Signer
         // Stops at the last byte, so 00 00 A1 becomes A1 and an all-zero input keeps one zero byte
         // instead of becoming empty.
         while (i < bigEndian.Length - 1 && bigEndian[i] == 0) { i++; }
-        return bigEndian[i..];
+        return bigEndian.AsSpan(i).ToArray();
     }
 }

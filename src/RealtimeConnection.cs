@@ -155,7 +155,7 @@ public static class RealtimeTiming
         var byLead = expiresAt - RefreshLead;
         // Halfway is a fallback, not a rule: it must NEVER pull the mint
         // earlier than RefreshLead when there is enough lifetime left for it.
-        return byLead > now + TimeSpan.FromSeconds(10) ? byLead : now + (expiresAt - now) / 2;
+        return byLead > now + TimeSpan.FromSeconds(10) ? byLead : now + TimeSpan.FromTicks((expiresAt - now).Ticks / 2);
     }
 
     /// <summary>True while more than RefreshLead plus a minute of the grant's

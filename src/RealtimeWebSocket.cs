@@ -21,7 +21,7 @@ public sealed class ClientRealtimeSocket : IRealtimeSocket
     /// callers must not overlap Send calls.
     /// </summary>
     public Task Send(string text, CancellationToken ct) =>
-        ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, ct);
+        ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, ct);
 
     /// <summary>Null on a close frame. Reassembles the message from 8KB reads
     /// before returning, and refuses messages over 1MB.</summary>
@@ -31,7 +31,7 @@ public sealed class ClientRealtimeSocket : IRealtimeSocket
         using var message = new MemoryStream();
         while (true)
         {
-            var part = await ws.ReceiveAsync(buffer, ct);
+            var part = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
             // Any partial message already read is dropped on close.
             if (part.MessageType == WebSocketMessageType.Close) return null;
             message.Write(buffer, 0, part.Count);

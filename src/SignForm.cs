@@ -652,7 +652,7 @@ public sealed partial class SignForm : Form
     /// <summary>
     /// The server's own words where it sent some.
     /// </summary>
-    static string Describe(CompleteResult r)
+    internal static string Describe(CompleteResult r)
     {
         if (!r.Ok) return r.Error ?? L.Error;
         var (text, _) = Result(r.Outcome);
@@ -680,6 +680,86 @@ public sealed partial class SignForm : Form
         // After the job is finished, a failure leaves every control disabled.
         sign.Enabled = decline.Enabled = !finished;
         pinBox.Enabled = rememberBox.Enabled = !finished;
+    }
+
+    /// <summary>
+    /// Signs every document at once, sends each signature and shows how each went. The card
+    /// and the network are used off the window's thread; a failed signature leaves the window
+    /// open for another try.
+    /// </summary>
+    async Task Sign()
+    {
+        if (cert is null) { Fail(L.NoCertificate); return; }
+        var signer = cert;
+        // A remembered PIN first; else the typed one where the PIN box is shown; else none, and
+        // the key's own provider asks for it.
+        var remembered = settings.PinFor(signer.Thumbprint);
+        var pin = remembered ?? (pinPanel.Parent is null ? null : pinBox.Text);
+        if (pin is { Length: 0 }) { Fail(L.EnterPin); return; }
+
+        sign.Enabled = decline.Enabled = pinBox.Enabled = rememberBox.Enabled = false;
+        status.ForeColor = Ui.Muted;
+        status.Text = L.SigningNow;
+        List<string> signatures;
+        try
+        {
+            signatures = await Task.Run(() => Signing.SignJwsMany(payloads, signer, pin!));
+        }
+        catch (Exception e)
+        {
+            Log.Write($"sign {job.Id}: failed ({e.GetType().Name} {e.Message})");
+            if (remembered is not null && PinRules.ForgetAfter(e, Pkcs11Signer.LibraryPath != null))
+            {
+                settings.ForgetPin();
+                // The PIN box comes back for the next try.
+                ShowCert();
+                Fail(L.SavedPinFailed);
+            }
+            else if (remembered is not null) Fail(L.SignFailedPinKept(e.Message));
+            else if (pin is not null && (e is PinException { Refused: true }
+                     || e is System.Security.Cryptography.CryptographicException c && Signing.IsPinRefused(c)))
+            {
+                pinBox.Clear();
+                Fail(L.TypedPinRefused);
+            }
+            else Fail(L.SigningFailed(e.Message));
+            return;
+        }
+        if (remembered is null && pin is not null && rememberBox.Checked) settings.RememberPin(pin, signer.Thumbprint);
+
+        var api = new Api(settings);
+        var certificate = Convert.ToBase64String(signer.RawData);
+        var results = new List<CompleteResult>();
+        for (var i = 0; i < job.Items.Count; i++)
+        {
+            status.ForeColor = Ui.Muted;
+            status.Text = job.Items.Count > 1 ? L.SendingToUjpOf(i + 1, job.Items.Count) : L.SendingToUjp;
+            var r = await api.CompleteItem(job.Id, job.Items[i].Id, signatures[i], certificate);
+            results.Add(r);
+            if (i < list.Items.Count)
+            {
+                var row = list.Items[i];
+                row.UseItemStyleForSubItems = false;
+                row.SubItems.Add(Describe(r), r.Ok ? Result(r.Outcome).Color : Ui.Danger, list.BackColor, list.Font);
+                list.AutoResizeColumn(list.Columns.Count - 1, ColumnHeaderAutoResizeStyle.ColumnContent);
+            }
+        }
+
+        finished = true;
+        countdown.Stop();
+        var ok = results.Count(r => r.Ok && r.Outcome.Kind is "accepted" or "done");
+        status.ForeColor = results.Count == 1
+            ? (results[0].Ok ? Result(results[0].Outcome).Color : Ui.Danger)
+            : ok == results.Count ? Ui.Success : Ui.Danger;
+        status.Text = results.Count == 1 ? Describe(results[0])
+            : ok == results.Count ? L.AllDone(ok) : L.SomeFailed(ok, results.Count - ok);
+        Log.Write($"sign {job.Id}: {results.Count} item(s) signed, {ok} passed");
+        // Nothing is left to sign or decline; closing now declines nothing.
+        var close = Ui.Primary(L.Close);
+        close.Click += (_, _) => Close();
+        buttons.Controls.Clear();
+        buttons.Controls.Add(close);
+        AcceptButton = close;
     }
 
     /// <summary>

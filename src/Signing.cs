@@ -20,7 +20,7 @@ public static class Signing
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
         var now = DateTime.Now;
-        return store.Certificates
+        return store.Certificates.Cast<X509Certificate2>()
             .Where(c => c.HasPrivateKey && c.NotBefore <= now && c.NotAfter >= now)
             .Where(c => !c.SubjectName.RawData.AsSpan().SequenceEqual(c.IssuerName.RawData))
             .Where(c =>

@@ -146,6 +146,78 @@ public static partial class Silent
         return null;
     }
 
+    /// <summary>
+    /// Whether every payload says what Cytefen's label for its item says: null when it does,
+    /// else the first difference as one sentence. A request that cannot be read differs.
+    /// </summary>
+    public static string? Mismatch(SigningJob job, IReadOnlyList<byte[]> payloads)
+    {
+        // What a side shows when it says nothing.
+        static string Dash(string s) => s.Length > 0 ? s : "—";
+        try
+        {
+            if (job.Kind == "decide_received")
+            {
+                for (var i = 0; i < job.Items.Count; i++)
+                {
+                    var euid = Str(job.Items[i].Label, "euid");
+                    var decided = DecisionView.Parse(payloads[i])?.Euid ?? "";
+                    if (euid.Length == 0 || euid != decided) return L.MismatchEuid(Dash(euid), Dash(decided));
+                }
+                return null;
+            }
+            if (job.Kind != "send_invoice") return L.UnknownRequest;
+
+            var views = payloads.Select(PayloadView.Parse).ToList();
+            // The company is the request's, so its sentence names no document.
+            var company = Nested(job.Summary, "seller", "taxId");
+            if (views.FirstOrDefault(v => company.Length == 0 || v.IssuerEdb != company) is { } other)
+                return L.MismatchCompany(Dash(company), Dash(other.IssuerEdb));
+
+            for (var i = 0; i < views.Count; i++)
+            {
+                var label = job.Items[i].Label;
+                var v = views[i];
+                var number = Str(label, "number");
+                if (number.Length == 0 || number != v.Number) return L.MismatchNumber(Dash(number), Dash(v.Number));
+                // The buyer as PayloadView classifies it: a private person by name, a foreign
+                // party by its own state's tax number, anyone else by the domestic tax ID.
+                if (v.PersonBuyer)
+                {
+                    var name = Nested(label, "buyer", "name");
+                    if (name.Length == 0 || name != v.BuyerName) return L.MismatchPersonBuyer(v.Number, Dash(name), Dash(v.BuyerName));
+                }
+                else if (v.ForeignBuyer)
+                {
+                    var tin = Nested(label, "buyer", "foreignTaxId");
+                    if (tin.Length == 0 || tin != v.BuyerForeignTin) return L.MismatchForeignBuyer(v.Number, Dash(tin), Dash(v.BuyerForeignTin));
+                }
+                else
+                {
+                    var edb = Nested(label, "buyer", "taxId");
+                    if (edb.Length == 0 || edb != v.BuyerEdb) return L.MismatchBuyer(v.Number, Dash(edb), Dash(v.BuyerEdb));
+                }
+                var total = Str(label, "total");
+                if (!v.IsGoodsNote && !SameAmount(total, v.Total)) return L.MismatchTotal(v.Number, Dash(total), Dash(v.Total));
+                var lines = Str(label, "lines");
+                if (v.IsGoodsNote && lines != v.Lines.ToString(Inv)) return L.MismatchLines(v.Number, Dash(lines), v.Lines);
+                if (v.IsReturnNote)
+                {
+                    var returns = Returns(label);
+                    var returned = string.Join(", ", v.Returned.Select(r => r.Euid));
+                    if (returns != returned) return L.MismatchReturns(v.Number, Dash(returns), Dash(returned));
+                }
+                var note = v.IsNote ? NoteMismatch(label, v) : null;
+                if ((note ?? Issue45Mismatch(label, v)) is { } why) return why;
+            }
+            return null;
+        }
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return L.Unreadable;
+        }
+    }
+
     /// Returns why this job must not sign silently, or null when it may.
     public static string? Blocker(SigningJob job, IReadOnlyList<byte[]> payloads, string? certSerial, bool alwaysAsk, bool pinRemembered)
     {

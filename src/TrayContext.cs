@@ -437,7 +437,7 @@ public sealed partial class TrayContext : ApplicationContext
             var api = new Api(settings);
             // The first argument counts an unknown token as possibly present.
             var answer = await api.NextJob(state.PinRemembered && state.TokenPresent is not false,
-                state, realtime?.Joined == true);
+                state, realtime?.Joined == true, CancellationToken.None);
             var job = answer.Job;
             FollowPoll(answer.PollSeconds);
             // NextJob carried this state, so the backend has it. Marking it posted keeps Report
@@ -589,6 +589,72 @@ public sealed partial class TrayContext : ApplicationContext
             if (forget)
                 tray.ShowBalloonTip(6000, "ObbeDor", L.SavedPinFailedTray, ToolTipIcon.Warning);
         }
+    }
+
+    /// <summary>
+    /// Signs a send or a decision confirmed in Cytefen without a window when everything
+    /// agrees, or opens the window and says why not.
+    /// </summary>
+    private async Task SignConfirmed(SigningJob job)
+    {
+        var cert = Signing.Find(settings.CertThumbprint);
+        cert ??= Signing.Candidates() is { Count: 1 } one ? one[0] : null;
+        var pin = cert == null ? null : settings.PinFor(cert.Thumbprint);
+        List<byte[]> payloads;
+        try
+        {
+            payloads = job.Items.Select(i => Convert.FromBase64String(i.PayloadBase64)).ToList();
+        }
+        catch (FormatException)
+        {
+            payloads = new List<byte[]>();
+        }
+        var why = cert == null ? "no certificate"
+            : Silent.Blocker(job, payloads, cert.SerialNumber, settings.AlwaysAsk, pin != null);
+        if (why != null)
+        {
+            Log.Write($"confirmed {job.Id}: window ({why})");
+            ShowWindow(job, L.NewRequest);
+            return;
+        }
+        if (await Task.Run(() => Pkcs11Signer.TokenPresent(cert)) == false)
+        {
+            Log.Write($"confirmed {job.Id}: window (token out)");
+            ShowWindow(job, L.TokenOutWindow);
+            return;
+        }
+
+        List<string> signatures;
+        try
+        {
+            signatures = await Task.Run(() => Signing.SignJwsMany(payloads, cert!, pin!));
+        }
+        catch (Exception e) when (e is CryptographicException or NotSupportedException or PinException)
+        {
+            var forget = PinRules.ForgetAfter(e, Pkcs11Signer.LibraryPath != null);
+            Log.Write($"confirmed {job.Id}: failed ({e.GetType().Name} {e.Message}), PIN {(forget ? "deleted" : "kept")}, window");
+            if (forget) settings.ForgetPin();
+            Recheck();
+            UpdateStatus(State.Ready);
+            ShowWindow(job, forget ? L.SilentPinFailed : L.SilentFailedPinKept);
+            return;
+        }
+
+        var api = new Api(settings);
+        var certB64 = Convert.ToBase64String(cert!.RawData);
+        var results = new List<CompleteResult>();
+        for (var i = 0; i < job.Items.Count; i++)
+            results.Add(await api.CompleteItem(job.Id, job.Items[i].Id, signatures[i], certB64));
+        var ok = results.Count(r => r.Ok && r.Outcome.Kind is "accepted" or "done");
+        Log.Write($"confirmed {job.Id}: {job.Items.Count} item(s) signed without a window, {ok} passed");
+        // Silent.Blocker has read every payload already, so they parse.
+        var amount = job.Kind == "send_invoice" ? PayloadView.BatchTotalText(payloads.Select(PayloadView.Parse)) : "";
+        var (what, _) = Describe(job, job.Items[0], payloads[0]);
+        var text = results.Count > 1 ? L.BatchSigned(results.Count, amount, ok, results.Count - ok)
+            : ok == 0 ? L.ItemFailed(what, SignForm.Describe(results[0]))
+            : job.Kind == "decide_received" ? L.DecidedOk(DecisionView.Parse(payloads[0])!.Accept, what)
+            : L.SentOk(what, amount);
+        tray.ShowBalloonTip(6000, "ObbeDor", text, ok == results.Count ? ToolTipIcon.Info : ToolTipIcon.Warning);
     }
 
     /// <summary>
