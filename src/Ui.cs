@@ -64,6 +64,16 @@ public static class Ui
         form.MaximizeBox = form.MinimizeBox = false;
         form.StartPosition = FormStartPosition.CenterScreen;
         form.MinimumSize = new Size(width, 0);
+        // The column, then the buttons, one under the other, again whenever the column grows.
+        form.Layout += (_, _) =>
+        {
+            var y = 0;
+            foreach (Control c in form.Controls)
+            {
+                if (c.Top != y) c.Top = y;
+                y = c.Bottom;
+            }
+        };
     }
 
     /// <summary>The body: controls stack top-down in the order they are added.</summary>
@@ -73,7 +83,6 @@ public static class Ui
         WrapContents = false,
         AutoSize = true,
         AutoSizeMode = AutoSizeMode.GrowAndShrink,
-        Dock = DockStyle.Top,
         Padding = new Padding(24, 20, 24, 12),
         MinimumSize = new Size(ContentWidth + 48, 0),
     };
@@ -86,7 +95,7 @@ public static class Ui
             FlowDirection = FlowDirection.RightToLeft,
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            Dock = DockStyle.Bottom,
+            MinimumSize = new Size(ContentWidth + 48, 0),
             Padding = new Padding(20, 8, 20, 16),
         };
         row.Controls.AddRange(buttons);
