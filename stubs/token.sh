@@ -18,7 +18,7 @@ case "${1:-ready}" in
   *) echo "usage: $0 ready [DIR] | out | in" >&2; exit 2 ;;
 esac
 
-ln -sf "$module" "${2:-.}/eTPKCS11.dll"
+mkdir -p "${2:-.}" && ln -sf "$module" "${2:-.}/eTPKCS11.dll"
 if [ -d "$tokens.out" ]; then "$0" in; fi
 if softhsm2-util --show-slots 2>/dev/null | grep -q "Label:.*ObbeDor" && [ -f "$store/signer.pfx" ]; then exit 0; fi
 

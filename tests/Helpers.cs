@@ -171,44 +171,21 @@ static class Jobs
         (200, new { outcome = new { kind, euid, errors = new[] { new { code = "E1", message = "bad" } } } });
 }
 
-/// <summary>The tray as Program runs it: its own window thread and Application.Run, until Exit.</summary>
+/// <summary>The tray as Program runs it, on the test's thread: its timers, awaits and windows run
+/// while the test waits, as Application.Run would run them; Exit ends it.</summary>
 sealed class Tray : IDisposable
 {
-    public TrayContext Context = null!;
-    readonly Thread thread;
+    public readonly TrayContext Context;
 
     public Tray()
     {
-        using var ready = new ManualResetEventSlim();
-        thread = new Thread(() =>
-        {
-            Context = new TrayContext();
-            ready.Set();
-            Application.Run(Context);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
+        Setup.UiThread();
+        Context = new TrayContext();
     }
-
-    /// <summary>Runs on the tray's own thread, as its menu and timers do.</summary>
-    public void Do(Action action) => Setup.Get<SynchronizationContext>(Context, "ui").Send(_ => action(), null);
 
     public SignForm? Window => Setup.Get<SignForm?>(Context, "open");
 
-    public void Wait(Func<bool> until, int seconds = 30)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!until())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException("condition not reached");
-            Thread.Sleep(50);
-        }
-    }
+    public void Wait(Func<bool> until, int seconds = 30) => Setup.Pump(until, seconds);
 
-    public void Dispose()
-    {
-        Do(() => Setup.Get<ToolStripMenuItem>(Context, "exitItem").PerformClick());
-        thread.Join(10000);
-    }
+    public void Dispose() => Setup.Get<ToolStripMenuItem>(Context, "exitItem").PerformClick();
 }
