@@ -1,14 +1,17 @@
 #!/usr/bin/env bash
 # Stand-in for the company's smart card: a SoftHSM2 token (Debian's softhsm2) holding a test
 # signer certificate and its key, and the same pair as a PFX for the certificate store stand-in.
+# The reader is stubs/reader.c over SoftHSM, linked where Pkcs11Signer loads the card's library.
 #   token.sh ready [DIR]  make the token once, and link it as DIR/eTPKCS11.dll (DIR: the current folder)
 #   token.sh out | in     take the token out of the reader, or put it back
 # The token's user PIN is 1234.
 set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
 tokens=/var/lib/softhsm/tokens
 work=${HOME}/.cache/obbedor-token
 store=${HOME}/.config/ObbeDor-store
 module=/usr/lib/softhsm/libsofthsm2.so
+reader=$work/reader.so
 pin=1234
 
 case "${1:-ready}" in
@@ -18,11 +21,13 @@ case "${1:-ready}" in
   *) echo "usage: $0 ready [DIR] | out | in" >&2; exit 2 ;;
 esac
 
-mkdir -p "${2:-.}" && ln -sf "$module" "${2:-.}/eTPKCS11.dll"
+mkdir -p "${2:-.}" && ln -sf "$reader" "${2:-.}/eTPKCS11.dll"
 if [ -d "$tokens.out" ]; then "$0" in; fi
-if softhsm2-util --show-slots 2>/dev/null | grep -q "Label:.*ObbeDor" && [ -f "$store/signer.pfx" ]; then exit 0; fi
+if softhsm2-util --show-slots 2>/dev/null | grep -q "Label:.*ObbeDor" && [ -f "$store/signer.pfx" ] && [ -f "$reader" ]; then exit 0; fi
 
 rm -rf "$work" && mkdir -p "$work" "$store" "$tokens" && cd "$work"
+gcc -shared -fPIC -I/usr/include/p11-kit-1 -o "$reader" "$here/reader.c" \
+  -Wl,--no-as-needed -L/usr/lib/softhsm -l:libsofthsm2.so -Wl,-rpath,/usr/lib/softhsm -ldl
 printf '[signer]\nbasicConstraints = CA:false\nkeyUsage = critical, digitalSignature, nonRepudiation\n' > ext.cnf
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 \
   -subj "/C=MK/O=KIBS Test/CN=KIBS Test Qualified CA" \

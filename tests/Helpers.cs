@@ -45,6 +45,23 @@ static class Setup
         }
     }
 
+    /// <summary>Acts on a window of that type once it shows, from inside its modal loop.</summary>
+    public static void WhenShown<T>(Action<T> act, Func<T, bool>? which = null) where T : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (which?.Invoke(f) ?? true)) is not { } form) return;
+            timer.Dispose();
+            act(form);
+        };
+        timer.Start();
+    }
+
+    /// <summary>Runs a private step of the code under test, as its own timer would.</summary>
+    public static Task Call(object o, string method) =>
+        (Task)o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, null)!;
+
     /// <summary>Forms on the test's thread, with the window context their awaits return to.</summary>
     public static void UiThread() =>
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
@@ -185,7 +202,11 @@ sealed class Tray : IDisposable
 
     public SignForm? Window => Setup.Get<SignForm?>(Context, "open");
 
+    public string Status => Setup.Get<ToolStripMenuItem>(Context, "statusItem").Text;
+
+    public void Click(string item) => Setup.Get<ToolStripMenuItem>(Context, item).PerformClick();
+
     public void Wait(Func<bool> until, int seconds = 30) => Setup.Pump(until, seconds);
 
-    public void Dispose() => Setup.Get<ToolStripMenuItem>(Context, "exitItem").PerformClick();
+    public void Dispose() => Click("exitItem");
 }
