@@ -75,4 +75,91 @@ public class SignFormTests
         Assert.StartsWith(L.RejectedBy, list.Items[1].SubItems[3].Text);
         Assert.True(list.Columns[3].Width > 0);
     }
+
+    static IEnumerable<string> Texts(Control c) =>
+        c.Controls.Cast<Control>().SelectMany(x => Texts(x).Prepend(x.Text));
+
+    [Fact]
+    public void DeclineOfAReceivedInvoiceIsSignedWithItsReason()
+    {
+        L.Use("en");
+        using var server = new FakeServer(_ => Jobs.Outcome("done"));
+        var job = Jobs.Job("decide_received", Jobs.Item(Jobs.Decision("EUID-1", accept: false), new { number = "F-7", euid = "EUID-1" }));
+        using var form = Signed(server, job, Token.Pin, f => Setup.Get<bool>(f, "finished"));
+
+        Assert.Contains(L.DeclineReceived, Texts(form));
+        Assert.Contains($"{L.Reason} R1: „wrong price“", Texts(form));
+        Assert.Equal(L.Done, Status(form));
+        var jws = server.To("POST", "/api/signer/jobs/job-1/items/item-1").Single().Json.GetProperty("jws").GetString()!;
+        Assert.Equal(Jobs.Payloads(job)[0], Url(jws.Split('.')[1]));
+    }
+
+    static SignForm Open(SigningJob job, string? server = null)
+    {
+        Setup.UiThread();
+        var form = new SignForm(Setup.Fresh(server), job);
+        form.Show();
+        return form;
+    }
+
+    [Fact]
+    public void DeclineButtonDeclinesTheRequest()
+    {
+        L.Use("en");
+        using var server = new FakeServer(_ => (200, null));
+        var form = Open(Jobs.Job("send_invoice", Jobs.Item(Jobs.Invoice(), Jobs.Label())), server.Url);
+        Setup.Get<Button>(form, "decline").PerformClick();
+        Setup.Pump(() => server.Calls.Any() && form.IsDisposed);
+        var sent = server.To("POST", "/api/signer/jobs/job-1").Single().Json;
+        Assert.True(sent.GetProperty("declined").GetBoolean());
+        Assert.Equal(L.DeclinedInSigner, sent.GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public void ClosingUnansweredDeclinesButAnExpiredRequestIsLeftToLapse()
+    {
+        L.Use("en");
+        using var server = new FakeServer(_ => (200, null));
+        var job = Jobs.Job("send_invoice", Jobs.Item(Jobs.Invoice(), Jobs.Label()));
+        var form = Open(job, server.Url);
+        Assert.Matches(@"\(4:5\d\)$", form.Text);
+        form.Close();
+        Setup.Pump(() => server.Calls.Any());
+        Assert.Equal(L.WindowClosed, server.To("POST", "/api/signer/jobs/job-1").Single().Json.GetProperty("reason").GetString());
+
+        using var expired = Open(job with { ExpiresAt = DateTimeOffset.Now.AddSeconds(-1) }, server.Url);
+        Assert.Equal(L.TimeUp, Status(expired));
+        Assert.False(Setup.Get<Button>(expired, "sign").Enabled);
+        expired.Close();
+        Setup.Pump(() => expired.IsDisposed);
+        Assert.Single(server.Calls);
+    }
+
+    [Fact]
+    public void WhatDoesNotAddUpIsRefusedWithItsReason()
+    {
+        L.Use("en");
+        const string read = """{"requestTimestamp":"2026-12-01T10:00:00","dateFrom":"2026-11-01"}""";
+        var invoice = Jobs.Item(Jobs.Invoice(), Jobs.Label());
+        var cases = new (SigningJob Job, string Reason)[]
+        {
+            (Jobs.Job("send_invoice", invoice with { PayloadSha256 = new string('0', 64) }), L.Inconsistent),
+            (Jobs.Job("send_invoice", invoice with { Op = "read" }), L.UnknownRequest),
+            (Jobs.Job("send_invoice", Jobs.Item(Jobs.Invoice(docType: "999"), Jobs.Label())), L.UnknownDocType),
+            (Jobs.Job("send_invoice", invoice, Jobs.Item(Jobs.Invoice(issuer: "4030000000009"), Jobs.Label(), "item-2")), L.MixedIssuers),
+            (Jobs.Job("decide_received", Jobs.Item(Jobs.Decision("E1"), new { }), Jobs.Item(Jobs.Decision("E2", false), new { }, "item-2")), L.MixedDecisions),
+            (Jobs.Job("decide_received", Jobs.Item("""{"euid":"E1","isAccepted":"yes"}""", new { })), L.DecisionUnreadable),
+            (Jobs.Job("send_invoice", Jobs.Item("""{"document":{}}""", new { })), L.Unreadable),
+            (Jobs.Job("read_sync", Jobs.Item(read.Replace("dateFrom", "document"), new { })), L.NotARead),
+            (Jobs.Job("sync_all", Jobs.Item(read, new { })), L.UnknownUpdate),
+            (Jobs.Job("send_invoice", Jobs.Item(Jobs.Invoice(), Jobs.Label("9"))) with { Confirmed = true }, L.MismatchNumber("9", "1/2026")),
+        };
+        foreach (var (job, reason) in cases)
+        {
+            using var form = Open(job);
+            Assert.Contains(reason + L.DoNotSign, Texts(form));
+            Assert.False(Setup.Get<Button>(form, "sign").Enabled, reason);
+            Assert.Null(Setup.Get<Panel>(form, "pinPanel").Parent);
+        }
+    }
 }
