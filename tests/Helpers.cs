@@ -33,6 +33,10 @@ static class Setup
     public static T Get<T>(object o, string field) =>
         (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
+    /// <summary>Base64url as a JWS writes it.</summary>
+    public static byte[] Url(string s) => Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/')
+        .PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
+
     /// <summary>Runs the window thread's queue until the condition holds.</summary>
     public static void Pump(Func<bool> until, int seconds = 20)
     {

@@ -35,17 +35,14 @@ public class SignFormTests
         var cert = new X509Certificate2(
             Convert.FromBase64String(sent.GetProperty("certificate").GetString()!));
         Assert.Equal(Token.Cert.Thumbprint, cert.Thumbprint);
-        Assert.True(cert.GetRSAPublicKey()!.VerifyData(Encoding.ASCII.GetBytes(jws[0] + "." + jws[1]), Url(jws[2]),
+        Assert.True(cert.GetRSAPublicKey()!.VerifyData(Encoding.ASCII.GetBytes(jws[0] + "." + jws[1]), Setup.Url(jws[2]),
             HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        Assert.Equal(Jobs.Payloads(job)[0], Url(jws[1]));
+        Assert.Equal(Jobs.Payloads(job)[0], Setup.Url(jws[1]));
         // Sign and Decline have given way to Close, and closing declines nothing.
         Assert.Equal(L.Close, Assert.Single(Setup.Get<FlowLayoutPanel>(form, "buttons").Controls.Cast<Control>()).Text);
         form.Close();
         Assert.Empty(server.To("POST", "/api/signer/jobs/job-1"));
     }
-
-    static byte[] Url(string s) => Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/')
-        .PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
 
     [Fact]
     public void WrongTypedPinIsRefusedAndNothingIsSent()
@@ -91,7 +88,7 @@ public class SignFormTests
         Assert.Contains($"{L.Reason} R1: „wrong price“", Texts(form));
         Assert.Equal(L.Done, Status(form));
         var jws = server.To("POST", "/api/signer/jobs/job-1/items/item-1").Single().Json.GetProperty("jws").GetString()!;
-        Assert.Equal(Jobs.Payloads(job)[0], Url(jws.Split('.')[1]));
+        Assert.Equal(Jobs.Payloads(job)[0], Setup.Url(jws.Split('.')[1]));
     }
 
     static SignForm Open(SigningJob job, string? server = null)
