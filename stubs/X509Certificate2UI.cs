@@ -14,7 +14,7 @@ public static class X509Certificate2UI
         Ui.Style(form, title, 488);
         var col = Ui.Column();
         col.Controls.Add(Ui.Label(message, 9.5f));
-        var list = new ListBox { Width = 440, Height = 120, Font = Ui.Font(9f) };
+        var list = new ListBox { Width = 440, Height = 120, Font = Ui.Font(9f), HorizontalScrollbar = true };
         foreach (var c in certificates)
             list.Items.Add($"{Signing.ShortName(c)} · {c.GetNameInfo(X509NameType.SimpleName, true)} · {c.NotAfter:dd.MM.yyyy} · {c.Thumbprint}");
         if (list.Items.Count > 0) list.SelectedIndex = 0;
