@@ -659,6 +659,9 @@ public sealed partial class SignForm : Form
         return text;
     }
 
+    /// <summary>Whether the server took the item: accepted or done.</summary>
+    internal static bool Passed(CompleteResult r) => r.Ok && r.Outcome.Kind is "accepted" or "done";
+
     /// <summary>
     /// What the answer means, in words. `accepted` and `done` are the two
     /// ways an answer passes.
@@ -747,7 +750,7 @@ public sealed partial class SignForm : Form
 
         finished = true;
         countdown.Stop();
-        var ok = results.Count(r => r.Ok && r.Outcome.Kind is "accepted" or "done");
+        var ok = results.Count(Passed);
         status.ForeColor = results.Count == 1
             ? (results[0].Ok ? Result(results[0].Outcome).Color : Ui.Danger)
             : ok == results.Count ? Ui.Success : Ui.Danger;

@@ -528,6 +528,23 @@ public sealed partial class TrayContext : ApplicationContext
     }
 
     /// <summary>
+    /// The payloads the background paths judge and sign, decoded once.
+    /// </summary>
+    private static List<byte[]> Payloads(SigningJob job)
+    {
+        try
+        {
+            // A payload that is not valid base64 leaves the list empty instead of throwing.
+            // Silent.Intact then judges the job with no payloads.
+            return job.Items.Select(i => Convert.FromBase64String(i.PayloadBase64)).ToList();
+        }
+        catch (FormatException)
+        {
+            return new List<byte[]>();
+        }
+    }
+
+    /// <summary>
     /// Signs a plain read in the background with the remembered PIN, or opens the window
     /// or declines the job when that is not possible.
     /// </summary>
@@ -536,17 +553,7 @@ public sealed partial class TrayContext : ApplicationContext
         var cert = Signing.Find(settings.CertThumbprint);
         cert ??= Signing.Candidates() is { Count: 1 } one ? one[0] : null;
         var pin = cert == null ? null : settings.PinFor(cert.Thumbprint);
-        List<byte[]> payloads;
-        try
-        {
-            // A payload that is not valid base64 leaves the list empty instead of throwing.
-            // Silent.Intact then judges the job with no payloads.
-            payloads = job.Items.Select(i => Convert.FromBase64String(i.PayloadBase64)).ToList();
-        }
-        catch (FormatException)
-        {
-            payloads = new List<byte[]>();
-        }
+        var payloads = Payloads(job);
         var genuine = Silent.Intact(job, payloads) && payloads.All(ReadView.IsHarmless);
         // The card is asked about only when a silent signature is possible at all. In every other
         // case the token state stays null.
@@ -600,15 +607,7 @@ public sealed partial class TrayContext : ApplicationContext
         var cert = Signing.Find(settings.CertThumbprint);
         cert ??= Signing.Candidates() is { Count: 1 } one ? one[0] : null;
         var pin = cert == null ? null : settings.PinFor(cert.Thumbprint);
-        List<byte[]> payloads;
-        try
-        {
-            payloads = job.Items.Select(i => Convert.FromBase64String(i.PayloadBase64)).ToList();
-        }
-        catch (FormatException)
-        {
-            payloads = new List<byte[]>();
-        }
+        var payloads = Payloads(job);
         var why = cert == null ? "no certificate"
             : Silent.Blocker(job, payloads, cert.SerialNumber, settings.AlwaysAsk, pin != null);
         if (why != null)
@@ -645,7 +644,7 @@ public sealed partial class TrayContext : ApplicationContext
         var results = new List<CompleteResult>();
         for (var i = 0; i < job.Items.Count; i++)
             results.Add(await api.CompleteItem(job.Id, job.Items[i].Id, signatures[i], certB64));
-        var ok = results.Count(r => r.Ok && r.Outcome.Kind is "accepted" or "done");
+        var ok = results.Count(SignForm.Passed);
         Log.Write($"confirmed {job.Id}: {job.Items.Count} item(s) signed without a window, {ok} passed");
         // Silent.Blocker has read every payload already, so they parse.
         var amount = job.Kind == "send_invoice" ? PayloadView.BatchTotalText(payloads.Select(PayloadView.Parse)) : "";
