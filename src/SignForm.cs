@@ -692,12 +692,26 @@ public sealed partial class SignForm : Form
     /// </summary>
     async Task Sign()
     {
-        if (cert is null) { Fail(L.NoCertificate); return; }
+        if (cert is null)
+        {
+            // The choice the window promised (L.PickCertOnSign), made as the tray's menu makes it.
+            var candidates = new X509Certificate2Collection(Signing.Candidates().ToArray());
+            if (candidates.Count == 0) { Fail(L.NoCertificate); return; }
+            var chosen = X509Certificate2UI.SelectFromCollection(candidates,
+                "ObbeDor", L.PickKibs, X509SelectionFlag.SingleSelection);
+            // A cancelled choice leaves the window as it is.
+            if (chosen.Count != 1) return;
+            cert = chosen[0];
+            // Kept as the tray keeps it, since a remembered PIN is tied to the thumbprint.
+            settings.UseCertificate(cert.Thumbprint);
+            ShowCert();
+        }
         var signer = cert;
         // A remembered PIN first; else the typed one where the PIN box is shown; else none, and
-        // the key's own provider asks for it.
+        // the key's own provider asks for it. An empty box is none for one document; a batch
+        // needs the PIN once for all.
         var remembered = settings.PinFor(signer.Thumbprint);
-        var pin = remembered ?? (pinPanel.Parent is null ? null : pinBox.Text);
+        var pin = remembered ?? (pinPanel.Parent is null || (pinBox.Text.Length == 0 && job.Items.Count <= 1) ? null : pinBox.Text);
         if (pin is { Length: 0 }) { Fail(L.EnterPin); return; }
 
         sign.Enabled = decline.Enabled = pinBox.Enabled = rememberBox.Enabled = false;

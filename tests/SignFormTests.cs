@@ -45,6 +45,23 @@ public class SignFormTests
     }
 
     [Fact]
+    public void EmptyPinBoxSignsOneDocumentThroughTheKeysProviderButNotABatch()
+    {
+        L.Use("en");
+        using var server = new FakeServer(_ => Jobs.Outcome("accepted", "EUID-9"));
+        using (var form = Signed(server, Jobs.Job("send_invoice", Jobs.Item(Jobs.Invoice(), Jobs.Label())), "", f => Setup.Get<bool>(f, "finished")))
+            Assert.Equal(L.Accepted("EUID-9"), Status(form));
+        var jws = server.To("POST", "/api/signer/jobs/job-1/items/item-1").Single().Json.GetProperty("jws").GetString()!.Split('.');
+        Assert.True(Token.Cert.GetRSAPublicKey()!.VerifyData(Encoding.ASCII.GetBytes(jws[0] + "." + jws[1]), Setup.Url(jws[2]),
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+
+        var batch = Jobs.Job("send_invoice", Jobs.Item(Jobs.Invoice(), Jobs.Label()),
+            Jobs.Item(Jobs.Invoice("2/2026"), Jobs.Label("2/2026"), "item-2"));
+        using var refused = Signed(server, batch, "", f => Status(f) == L.EnterPin);
+        Assert.Single(server.Calls);
+    }
+
+    [Fact]
     public void WrongTypedPinIsRefusedAndNothingIsSent()
     {
         L.Use("en");
