@@ -66,9 +66,23 @@ static class Setup
     public static Task Call(object o, string method) =>
         (Task)o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, null)!;
 
-    /// <summary>Forms on the test's thread, with the window context their awaits return to.</summary>
-    public static void UiThread() =>
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    /// <summary>Forms on the test's thread, with a context their awaits return to on that thread:
+    /// Mono's WindowsFormsSynchronizationContext posts through one control of the first thread that
+    /// touched it, and xunit may run a test on another, so a control of this thread carries the posts
+    /// and Control's constructor is kept from installing Mono's context over it.</summary>
+    public static void UiThread()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        var control = new Control();
+        _ = control.Handle;
+        SynchronizationContext.SetSynchronizationContext(new ControlContext(control));
+    }
+
+    sealed class ControlContext(Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => control.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => control.Invoke(d, state);
+    }
 }
 
 /// <summary>The stand-in token of stubs/token.sh: its certificate (from the store stand-in) and PIN.</summary>
