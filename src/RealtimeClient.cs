@@ -21,6 +21,8 @@ public sealed class RealtimeClient
     private int nextRef;
     private RealtimeGrant? cached;
     private string? lastLogged;
+    // When the current session joined; null until it does.
+    private DateTimeOffset? joinedAt;
 
     public RealtimeClient(
         Func<CancellationToken, Task<RealtimeGrant?>> grants,
@@ -116,6 +118,7 @@ public sealed class RealtimeClient
             while (!ct.IsCancellationRequested)
             {
                 var joinedFor = TimeSpan.Zero;
+                joinedAt = null;
                 string reason;
                 try
                 {
@@ -147,6 +150,8 @@ public sealed class RealtimeClient
                 catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
                     reason = ex is OperationCanceledException ? "timeout" : $"{ex.GetType().Name} {ex.Message}".Trim();
+                    // A session that fails after joining still counts the time it stayed joined.
+                    joinedFor = JoinedAge();
                 }
 
                 // Staying joined that long counts as working: the next drop starts backoff over.
@@ -170,6 +175,8 @@ public sealed class RealtimeClient
         Set(RealtimeState.Off);
     }
 
+    private TimeSpan JoinedAge() => joinedAt is { } at ? clock.Now - at : TimeSpan.Zero;
+
     // One connection from connect to the moment it ends, cleanly or not; returns why it ended
     // and how long it stayed joined.
     private async Task<(string Reason, TimeSpan JoinedFor)> Session(RealtimeGrant grant, CancellationToken ct)
@@ -179,7 +186,6 @@ public sealed class RealtimeClient
         // outlives this session.
         using var ctoken = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var life = ctoken.Token;
-        DateTimeOffset? joinedAt = null;
 
         async Task Send(string frame)
         {
@@ -409,8 +415,6 @@ public sealed class RealtimeClient
                 // task exception.
                 receive.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
             }
-
-            TimeSpan JoinedAge() => joinedAt is { } at ? clock.Now - at : TimeSpan.Zero;
         }
         finally
         {

@@ -38,7 +38,7 @@ public class RealtimeTests
         {
             await arrived.WaitAsync(ct);
             incoming.TryDequeue(out var frame);
-            return frame!;
+            return frame == "drop" ? throw new IOException("network drop") : frame!;
         }
 
         public void Dispose() { }
@@ -140,6 +140,15 @@ public class RealtimeTests
         clock.Advance(TimeSpan.FromSeconds(25));
         Until(() => client.State == RealtimeState.Retrying);
         Assert.Equal("heartbeat timeout", client.Detail);
+        Assert.Equal(clock.Now + TimeSpan.FromSeconds(1), client.RetryAt);
+
+        // A long session that ends on a network failure starts backoff over too.
+        socket.AnswerHeartbeats = true;
+        clock.Advance(TimeSpan.FromSeconds(1));
+        Until(() => client.Joined);
+        clock.Advance(RealtimeTiming.Stable);
+        socket.Push("drop");
+        Until(() => client.State == RealtimeState.Retrying);
         Assert.Equal(clock.Now + TimeSpan.FromSeconds(1), client.RetryAt);
         cts.Cancel();
     }
