@@ -206,6 +206,7 @@ public static class L
 	public static string CancelsInvoice => T("Ја поништува во целост фактурата", "Cancels in full the invoice", "Anulon plotësisht faturën");
 	public static string CancelsAdvance => T("Ја поништува во целост авансната фактура", "Cancels in full the advance invoice", "Anulon plotësisht faturën e paradhënies");
 	public static string CancelsDeliveryNote => T("Ја поништува во целост испратницата", "Cancels in full the delivery note", "Anulon plotësisht fletëdërgesën");
+	public static string ReplacesDeliveryNote => T("Ја заменува испратницата", "Replaces the delivery note", "Zëvendëson fletëdërgesën");
 	public static string CancelsReturnNote => T("Ја поништува во целост повратницата", "Cancels in full the return note", "Anulon plotësisht fletëkthimin");
 	public static string ReplacesReturnNote => T("Ја заменува повратницата", "Replaces the return note", "Zëvendëson fletëkthimin");
 	public static string ReturnsDeliveryNote(string date, string euid) => T("Ја враќа стоката од испратницата од " + date, "Returns the goods of the delivery note of " + date, "Kthen mallin e fletëdërgesës së " + date) + "\nEUID " + euid;

@@ -163,7 +163,7 @@ public sealed partial class SignForm : Form
                 // the thing that decides whether signing it matters.
                 var of = v.IsReturnNote
                     ? (v.Storno == 1 ? L.CancelsReturnNote : L.ReplacesReturnNote)
-                    : (v.Storno == 1 ? L.CancelsDeliveryNote : L.ReplacesInvoice);
+                    : (v.Storno == 1 ? L.CancelsDeliveryNote : L.ReplacesDeliveryNote);
                 // Without a referenced EUID, only the bare wording is shown, with no date.
                 body.Controls.Add(Ui.Label(v.RefEuid.Length > 0 ? L.OfDate(of, v.RefDate, v.RefEuid) : of,
                     9.5f, FontStyle.Bold, v.Storno == 1 ? Ui.Danger : Ui.Text));

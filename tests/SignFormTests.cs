@@ -42,6 +42,9 @@ public class SignFormTests
         Assert.Equal(L.Close, Assert.Single(Setup.Get<FlowLayoutPanel>(form, "buttons").Controls.Cast<Control>()).Text);
         form.Close();
         Assert.Empty(server.To("POST", "/api/signer/jobs/job-1"));
+
+        using var replacing = Open(Jobs.Job("send_invoice", Jobs.Item(Jobs.Invoice(docType: "900", storno: 2), new { })));
+        Assert.Contains(L.ReplacesDeliveryNote, Texts(replacing));
     }
 
     [Fact]
