@@ -379,7 +379,7 @@ public sealed record PayloadView(
                 : (totals.TryGetProperty("docFinalAmount", out var fin)
                    && fin.ValueKind is JsonValueKind.String or JsonValueKind.Number)
                     ? fin.ToString() : S(totals, "docGrossAmountR"),
-            document.TryGetProperty("docItems", out var items) ? items.GetArrayLength() : 0,
+            document.TryGetProperty("docItems", out var items) && items.ValueKind == JsonValueKind.Array ? items.GetArrayLength() : 0,
             S(request, "requestTimestamp"), storno, refEuid, refDate, reasonCode, reasonText, reasonComment,
             docType, indicator,
             (totals.ValueKind == JsonValueKind.Object && totals.TryGetProperty("docAvans", out var avans)

@@ -43,8 +43,16 @@ public sealed class Settings
             // the next save writes only the DPAPI-protected form.
             if (text is not null && HasPlainToken(text))
             {
-                settings.Save();
-                Log.Write("settings: plain device token removed");
+                // A failed save keeps the rest of the settings, and the removal is tried again on
+                // the next load.
+                try
+                {
+                    settings.Save();
+                    Log.Write("settings: plain device token removed");
+                }
+                catch
+                {
+                }
             }
 
             // Move a saved copy of the retired address onto the current one (once - the save

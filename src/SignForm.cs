@@ -631,12 +631,12 @@ public sealed partial class SignForm : Form
     void Tick()
     {
         var left = job.ExpiresAt - DateTimeOffset.Now;
-        // Expiry disables signing and sets finished. That stops the closing handler from sending a
-        // decline for a job that has already lapsed.
+        // Expiry disables signing and declining and sets finished. That stops the closing handler
+        // from sending a decline for a job that has already lapsed.
         if (left <= TimeSpan.Zero && !finished)
         {
             countdown.Stop();
-            sign.Enabled = false;
+            sign.Enabled = decline.Enabled = false;
             status.ForeColor = Ui.Danger;
             status.Text = L.TimeUp;
             finished = true;
