@@ -3,8 +3,8 @@ using System.Text.Json;
 
 namespace ObbeDor;
 
-/// Defence in depth for silent invoice signing (bible D19 — the exact text digest building on
-/// the wrapper's binary wire equality). The wrapper guarantees Cytefen's job is exactly the content
+/// Defence in depth for silent invoice signing, on top of the wrapper's byte-for-byte equality.
+/// The wrapper guarantees Cytefen's job is exactly the content
 /// the user reviewed; these independent checks catch a wrapper bug that would allow silence:
 /// the signed payload re-hashes to the item we downloaded, and it contains the stated number
 /// and total (catches a job keeping another document's content). Pure.
@@ -58,9 +58,9 @@ public static partial class Silent
         var docType = Str(label, "docType");
         if (docType.Length == 0)
         {
-            // A label written before Core 116 doesn't say which kind of document the note
-            // corrects. The invoice correcting its own issue carried exactly that wording, so
-            // without this exemption every note signed before the upgrade would lose silence.
+            // An older label doesn't say which kind of document the note corrects. The invoice
+            // correcting its own issue carried exactly that wording, so without this exemption
+            // every note signed before the upgrade would lose silence.
             if (v.DocType == "110" && v.Storno == 0 && Str(label, "kind") == "credit_note") return null;
             // Any other label without docType blocks, shown with "—" for the missing type.
             return L.MismatchDocType(v.Number, "—", v.DocType);
@@ -91,14 +91,14 @@ public static partial class Silent
     private static bool Has(JsonElement label, string name) =>
         label.ValueKind == JsonValueKind.Object && label.TryGetProperty(name, out var v) && v.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
 
-    /// Issue-45 extensions are sign-time checks, not pair checks: they live in the Cytefen label
-    /// (absence = not asserted, so Core 113 label JSON still goes silent). Only Base mode.
-    private static string? Issue45Mismatch(JsonElement label, PayloadView v)
+    /// The label's optional fields are sign-time checks, not pair checks: they live in the Cytefen
+    /// label (absence = not asserted, so an older label still goes silent).
+    private static string? OptionalFieldsMismatch(JsonElement label, PayloadView v)
     {
-        if (!v.IsGoodsNote) // rule 2: a note never asserts special/exempt taxes
+        if (!v.IsGoodsNote) // a goods note never asserts special/exempt taxes
         {
-            // Export (D9==1) is exempt from the special-taxes rule — it strictly excludes (OST) —
-            // so an exempt export without the field signs silently (DIAGRAMS Block 7 rule 2).
+            // Export is exempt from the special-taxes rule, so an exempt export without the field
+            // signs silently.
             if (Has(label, "taxes") || (v.SpecialTaxes && !v.IsExport))
             {
                 var labelTaxes = List(label, "taxes");
@@ -109,11 +109,11 @@ public static partial class Silent
                     return L.MismatchTaxes(v.Number, labelTaxes.Length > 0 ? labelTaxes : "—", payTaxes.Length > 0 ? payTaxes : "—");
             }
         }
-        if (v.DocType is "100" or "160") // rule 3: link the ORG attached as DocRef type=0
+        if (v.DocType is "100" or "160") // an invoice's indicator and the delivery notes it bills
         {
             // Cytefen prints one KP reference per invoice it can link; the label carries at most one,
             // a labelled-but-payload-blank field no longer asserts silence, and ANY payload-only KP
-            // means the label cannot speak for the whole document — three-way [1,2]/[1]/[1,3] yes/no.
+            // means the label cannot speak for the whole document.
             if (Has(label, "indicator") || (v.IsInvoiceDelivery && v.Indicator == "KP"))
             {
                 // Same two-sided rule as taxes: a labelled indicator must match, and a payload KP
@@ -132,7 +132,7 @@ public static partial class Silent
                     return L.MismatchDeliveryNotes(v.Number, labelNotes.Length > 0 ? labelNotes : "—", payNotes.Length > 0 ? payNotes : "—");
             }
         }
-        if (!v.IsNote) // rule 4: 316's source is Id_RelatedHeader (107) — the way a delivery note meets a note
+        if (!v.IsNote) // the original that a document other than a price note names
         {
             if (Has(label, "original") || (v.IsReturnNote && v.Storno != 0))
             {
@@ -208,7 +208,7 @@ public static partial class Silent
                     if (returns != returned) return L.MismatchReturns(v.Number, Dash(returns), Dash(returned));
                 }
                 var note = v.IsNote ? NoteMismatch(label, v) : null;
-                if ((note ?? Issue45Mismatch(label, v)) is { } why) return why;
+                if ((note ?? OptionalFieldsMismatch(label, v)) is { } why) return why;
             }
             return null;
         }
