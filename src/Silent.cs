@@ -17,11 +17,6 @@ public static partial class Silent
     private static string Nested(JsonElement e, string obj, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(obj, out var o) ? Str(o, name) : "";
 
-    private static string Returns(JsonElement label) =>
-        label.ValueKind == JsonValueKind.Object && label.TryGetProperty("returns", out var r) && r.ValueKind == JsonValueKind.Array
-            ? string.Join(", ", r.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.ToString()))
-            : "";
-
     private static bool SameAmount(string a, string b) =>
         decimal.TryParse(a, NumberStyles.Number, Inv, out var x) && decimal.TryParse(b, NumberStyles.Number, Inv, out var y) && x == y;
 
@@ -203,7 +198,7 @@ public static partial class Silent
                 if (v.IsGoodsNote && lines != v.Lines.ToString(Inv)) return L.MismatchLines(v.Number, Dash(lines), v.Lines);
                 if (v.IsReturnNote)
                 {
-                    var returns = Returns(label);
+                    var returns = List(label, "returns");
                     var returned = string.Join(", ", v.Returned.Select(r => r.Euid));
                     if (returns != returned) return L.MismatchReturns(v.Number, Dash(returns), Dash(returned));
                 }
