@@ -2,25 +2,23 @@ using System.Text.Json;
 
 namespace ObbeDor;
 
-/// One VAT group of an invoice (or an omission marker). Mirrors the label JSON's `vatGroups` exactly.
+/// One VAT group of a document, a row of its vatTotals.
 public sealed record VatGroup(
-    string Indicator, // A..H, translates (ST)(D3)
-    string Code,      // PKWiU-style code, translates (D5)
-    string Percent,   // e.g. "23", "8", "5", "0", or "nie podlega"
+    string Indicator, // vatTaxIndicator, e.g. DDV-A
+    string Code,      // vatCode
+    string Percent,   // e.g. "18", "5", "0"
     string Vat,       // decimal string
-    string Note,      // full tax description, renders the (T1)(I1)(I2)(I3) block
-    bool BuyerPays);  // "nie podlega" cases, renders the (D8) indicator
+    string Note,      // full tax description, shown after the rate
+    bool BuyerPays);  // VAT the buyer accounts for: the body's lines carry none of it
 
-/// One element of the label's `invoices` array. Type/Date come from the attached document,
-/// Name from its clone group; for a credit note the group's classified member renders as ORG.
+/// One row of a document's docReferences: its docTypeRef, name, date and EUID.
 public sealed record DocRef(string Type, string Name, string Date, string Euid);
 
-/// One required signer — renders a (D10) line. For security devices the PIN lives on the card;
-/// ObbeDor shows the roster and asks for the PIN at signing time only.
+/// One verifier of a return note, with their role, shown in the signing window.
 public sealed record Verifier(string Name, string Role);
 
-/// What the company decided. On a reject the label renders an A2 with the reason and the
-/// reasoning — the buyer learns why the counterparty refused.
+/// What the company decided. On a reject the reason code and the comment say why, so the
+/// supplier learns why the invoice was refused.
 public sealed record DecisionView(string Euid, bool Accept, string? ReasonCode, string? Comment)
 {
     /// Parse a receiveApplicationResponse (delivered to both datasets via `/query/all`).
