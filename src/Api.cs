@@ -154,26 +154,26 @@ public sealed class Api
             ? v.GetString() : null;
         var token = Text("token");
         if (string.IsNullOrEmpty(token)) return null;
-        var serverWs = Text("url");
-        if (string.IsNullOrEmpty(serverWs)) return null;
+        var url = Text("url");
+        if (string.IsNullOrEmpty(url)) return null;
         if (string.IsNullOrEmpty(Text("topic"))) return null;
         // An expiresAt without an offset is read as UTC; a missing or unparsable one discards the
         // grant.
         if (!DateTimeOffset.TryParse(Text("expiresAt"),
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal, out var expiresAt)) return null;
-        if (!serverWs.StartsWith("wss://", StringComparison.OrdinalIgnoreCase)
-            && !serverWs.StartsWith("ws://", StringComparison.OrdinalIgnoreCase)) return null;
+        if (!url.StartsWith("wss://", StringComparison.OrdinalIgnoreCase)
+            && !url.StartsWith("ws://", StringComparison.OrdinalIgnoreCase)) return null;
         // The events block names the event that announces a job; without one it is "job".
-        var events = "job";
+        var jobEvent = "job";
         if (doc.TryGetProperty("events", out var map)
             && map.ValueKind == System.Text.Json.JsonValueKind.Object
             && map.TryGetProperty("job", out var job)
             && job.ValueKind == System.Text.Json.JsonValueKind.String)
-            events = job.GetString();
+            jobEvent = job.GetString();
         // A missing or non-integer heartbeatSeconds falls back to 25.
-        return new RealtimeGrant(token, expiresAt, serverWs, Text("topic")!,
-            IntOf(doc, "heartbeatSeconds") ?? 25, events);
+        return new RealtimeGrant(token, expiresAt, url, Text("topic")!,
+            IntOf(doc, "heartbeatSeconds") ?? 25, jobEvent);
     }
 
     /// <summary>
@@ -184,8 +184,8 @@ public sealed class Api
         using var req = Request(HttpMethod.Post, "/api/signer/state");
         AddReadiness(req, readiness);
         // Only a 401 is acted on; any other status from the state report is ignored.
-        using var _ = await http.SendAsync(req, ct);
-        if (_.StatusCode == System.Net.HttpStatusCode.Unauthorized) throw new UnauthorizedException();
+        using var res = await http.SendAsync(req, ct);
+        if (res.StatusCode == System.Net.HttpStatusCode.Unauthorized) throw new UnauthorizedException();
     }
 
     /// <summary>

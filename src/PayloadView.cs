@@ -180,8 +180,8 @@ public sealed record PayloadView(
         static string S(JsonElement e, string name)
             => e.TryGetProperty(name, out var v) ? v.ToString() : "";
 
-        using var checkj = JsonDocument.Parse(payload);
-        var request = checkj.RootElement;
+        using var json = JsonDocument.Parse(payload);
+        var request = json.RootElement;
         var document = request.GetProperty("document");
         var header = document.GetProperty("header");
         var seller = document.GetProperty("seller");
@@ -360,9 +360,9 @@ public sealed record PayloadView(
         var reasonText = "";
         var reasonComment = "";
         // When both are present, voidReason wins over correctionReason.
-        if (request.TryGetProperty("voidReason", out var void1) && void1.ValueKind == JsonValueKind.Object)
+        if (request.TryGetProperty("voidReason", out var voidBlock) && voidBlock.ValueKind == JsonValueKind.Object)
         {
-            reasonCode = S(void1, "voidCode"); reasonText = S(void1, "voidReason"); reasonComment = S(void1, "voidComment");
+            reasonCode = S(voidBlock, "voidCode"); reasonText = S(voidBlock, "voidReason"); reasonComment = S(voidBlock, "voidComment");
         }
         else if (request.TryGetProperty("correctionReason", out var corr) && corr.ValueKind == JsonValueKind.Object)
         {

@@ -184,8 +184,8 @@ public sealed class RealtimeClient
         var socket = sockets();
         // Bounds the pending Receive. It is cancelled in the finally, so the receive never
         // outlives this session.
-        using var ctoken = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var life = ctoken.Token;
+        using var sessionCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var life = sessionCts.Token;
 
         async Task Send(string frame)
         {
@@ -201,10 +201,10 @@ public sealed class RealtimeClient
             // Keeps the last reason in Detail while connecting, because Connecting itself is never
             // logged.
             Set(RealtimeState.Connecting, Detail);
-            using (var connectSend = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            using (var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
-                connectSend.CancelAfter(TimeSpan.FromSeconds(15));
-                await socket.Connect(new Uri(grant.Url), connectSend.Token);
+                connectCts.CancelAfter(TimeSpan.FromSeconds(15));
+                await socket.Connect(new Uri(grant.Url), connectCts.Token);
             }
 
             var topic = Phoenix.ChannelTopic(grant.Topic);
@@ -410,7 +410,7 @@ public sealed class RealtimeClient
             }
             finally
             {
-                ctoken.Cancel();
+                sessionCts.Cancel();
                 // Observes the cancelled receive's fault, so it does not surface as an unobserved
                 // task exception.
                 receive.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
