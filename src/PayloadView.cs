@@ -149,12 +149,10 @@ public sealed record PayloadView(
     /// goods notes carry no money and stay out.
     public static IReadOnlyList<(string Currency, decimal Sum)> BatchTotals(IEnumerable<PayloadView> views)
     {
-        var result = new List<(string, decimal)>();
-        result.AddRange(views.Where(v => !v.IsGoodsNote)
+        return views.Where(v => !v.IsGoodsNote)
             .GroupBy(v => v.InDenars ? "MKD" : v.CurrencyCode)
             .OrderBy(g => g.Key == "MKD" ? 0 : 1)      // denars first
-            .Select(g => (g.Key, g.Sum(v => v.SignedAmount))));
-        return result;
+            .Select(g => (g.Key, g.Sum(v => v.SignedAmount))).ToList();
     }
 
     /// The denar sum (0 without denar docs).

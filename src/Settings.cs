@@ -66,7 +66,7 @@ public sealed class Settings
                 try
                 {
                     settings.Save();
-                    Log.Write("server address moved to https://app.signer-portal.example");
+                    Log.Write("server address moved to " + DefaultServer);
                 }
                 catch
                 {

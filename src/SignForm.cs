@@ -108,7 +108,7 @@ public sealed partial class SignForm : Form
         // Only the button wording comes from the first decision. A payload that DecisionView.Parse
         // cannot read fails the pattern and takes the decline wording. CheckContent has already
         // stopped such a request before it can be signed.
-        var action = job.Kind switch
+        action = job.Kind switch
         {
             "send_invoice" when many  => L.SignAndSendMany(job.Items.Count),
             "send_invoice"             => L.SignAndSend,
@@ -116,7 +116,6 @@ public sealed partial class SignForm : Form
             "decide_received"         => L.SignAndDecline,
             _                        => L.SignRead    // "read_sync"
         };
-        this.action = action;
 
         // A failed check shows only the reason. No document, list or PIN box is shown, and sign
         // stays disabled; decline still works. So each branch below runs only for a request that
@@ -526,17 +525,16 @@ public sealed partial class SignForm : Form
         var currency = v.InDenars ? "MKD" : v.CurrencyCode;
         // These are groups with an indicator outside PlainTaxes. When none qualify, the rates from
         // v.Taxes are named instead, with no percent or note.
-        var cls = v.VatGroups.Where(g => g.Indicator.Length > 0
+        var special = v.VatGroups.Where(g => g.Indicator.Length > 0
             && !PayloadView.PlainTaxes.Contains(g.Indicator)).ToList();
         // Nothing per-group to show — name the rate rather than print nothing.
-        if (cls.Count == 0)
+        if (special.Count == 0)
             return v.Taxes.Where(t => !PayloadView.PlainTaxes.Contains(t))
                           .Select(t => L.TaxGroup(t, "", "")).ToList();
-        var lines = cls.Select(g =>
+        return special.Select(g =>
             L.TaxGroup(g.Indicator, g.Percent, g.Note) +
             (g.BuyerPays && decimal.TryParse(g.Vat, NumberStyles.Number, Inv, out var v)
                 ? "\n" + L.BuyerPaysVat(L.MoneyCents(v, currency)) : "")).ToList();
-        return lines;
     }
 
     /// <summary>
@@ -546,9 +544,7 @@ public sealed partial class SignForm : Form
     public static List<string> ReceiptLines(PayloadView v)
     {
         if (!v.IsCashSale) return [];
-        var lines = new List<string>();
-        lines.AddRange(v.Receipts.Select(r => L.FiscalReceipt(r.Euid, r.Date)));
-        return lines;
+        return v.Receipts.Select(r => L.FiscalReceipt(r.Euid, r.Date)).ToList();
     }
 
     /// <summary>The number beside the kind — except for a plain invoice, whose own number is already what its first line says.</summary>
@@ -617,15 +613,15 @@ public sealed partial class SignForm : Form
     void ShowCert()
     {
         // A PIN saved for this thumbprint makes signing one click and hides the PIN box.
-        var mapped = cert is not null && settings.PinFor(cert.Thumbprint) is not null;
+        var oneClick = cert is not null && settings.PinFor(cert.Thumbprint) is not null;
         certLabel.Text = cert is null
             ? L.PickCertOnSign
             : L.CertLine(Signing.ShortName(cert), cert.NotAfter.ToString("dd.MM.yyyy", Inv)) +
-                (mapped ? L.OneClickNote : "") +
+                (oneClick ? L.OneClickNote : "") +
                 (job.Confirmed && !Silent.SameSerial(cert.SerialNumber, job.CertSerial) ? L.NotCompanyCert : "");
 
-        sign.Text = mapped ? L.OneClick(action) : action;
-        pinPanel.Visible = !mapped;
+        sign.Text = oneClick ? L.OneClick(action) : action;
+        pinPanel.Visible = !oneClick;
     }
 
     void Tick()

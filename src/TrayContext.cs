@@ -197,8 +197,7 @@ public sealed partial class TrayContext : ApplicationContext
         }, null);
         // A connection that comes up after the last check still learns what the machine
         // can do, without waiting for the next check.
-        var already = tracked;
-        if (already != null) client.Track(already.Presence(Api.Version));
+        if (tracked != null) client.Track(tracked.Presence(Api.Version));
         realtime = client;
         realtimeCts = cts;
         _ = Task.Run(() => client.Run(cts.Token));
@@ -349,8 +348,7 @@ public sealed partial class TrayContext : ApplicationContext
             State.Unpaired => L.StatusUnpaired,
             _ => L.StatusOffline,
         };
-        var c = settings.AccountEmail;
-        var who = c != null ? " (" + c + ")" : "";
+        var who = settings.AccountEmail != null ? " (" + settings.AccountEmail + ")" : "";
         var pin = settings.HasPin ? L.PinUntilStatus(settings.PinUntil) : "";
         // The token-out note shows only in the Ready state and only when the token is known to be
         // absent.
