@@ -35,7 +35,7 @@ static class Program
             return;
         }
 
-        // The mutex is named per profile so a `--profile qa` build runs
+        // The mutex is named per profile so an `OBBEDOR_PROFILE=qa` build runs
         // alongside a real customer's tray on the same machine. No profile
         // keeps the original name so shipped behaviour is untouched.
         using var mutex = new Mutex(true,
