@@ -153,7 +153,7 @@ public static class RealtimeTiming
         // it refreshes halfway, at about 2min 32s. An already expired grant gives a time in the
         // past, i.e. refresh now.
         var byLead = expiresAt - RefreshLead;
-        // Halfway is a fallback, not a rule: it must NEVER pull the mint
+        // Halfway is a fallback, not a rule: it must NEVER pull the refresh
         // earlier than RefreshLead when there is enough lifetime left for it.
         return byLead > now + TimeSpan.FromSeconds(10) ? byLead : now + TimeSpan.FromTicks((expiresAt - now).Ticks / 2);
     }
