@@ -215,7 +215,6 @@ public sealed class RealtimeClient
             // The server's value is clamped to 5..55 seconds. For example, 0 becomes 5 and 120
             // becomes 55.
             var heartbeatEvery = TimeSpan.FromSeconds(Math.Clamp(grant.HeartbeatSeconds, 5, 55));
-            joinedAt = null;
             // Held at MaxValue until joined, so the only deadline before the join reply is
             // joinDeadline.
             var nextHeartbeat = DateTimeOffset.MaxValue;
